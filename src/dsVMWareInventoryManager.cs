@@ -51,6 +51,8 @@ namespace DSVMWareInventory
         {
             mParameters = parameters;
             mSettings = settings;
+            mDirectory = parameters.Directory;
+            mWebService = parameters.WebService;
         }
 
         #endregion
@@ -562,7 +564,7 @@ namespace DSVMWareInventory
 
             if (mParameters.Directory == "" && mParameters.WebService == "")
             {
-                mDirectory = mSettings.Directory + "\\" + "Data";
+                mDirectory = mSettings.Directory + Path.DirectorySeparatorChar + "Data";
             }
 
             // send the file
@@ -636,7 +638,7 @@ namespace DSVMWareInventory
                 {
                     System.Threading.Thread.Sleep(10);
                     iCount++;
-                    strNewFile = strDirectory + "\\" + GetTimeStamp() + hostName.ToUpper() + fileExt;
+                    strNewFile = strDirectory + Path.DirectorySeparatorChar + GetTimeStamp() + hostName.ToUpper() + fileExt;
                 }
                 File.Copy(strFileName, strNewFile);
                 return true;
@@ -781,7 +783,7 @@ namespace DSVMWareInventory
         private string ExtractFileName(string strFile)
         {
             // find the file name
-            int nPos = strFile.LastIndexOf('\\');
+            int nPos = strFile.LastIndexOf(Path.DirectorySeparatorChar);
             return strFile.Substring(nPos);
         }
 
