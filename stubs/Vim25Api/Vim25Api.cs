@@ -107,7 +107,7 @@ namespace Vim25Api
     [XmlInclude(typeof(ManagedObjectReference[])), XmlInclude(typeof(AboutInfo)), XmlInclude(typeof(HostSystemInfo))]
     [XmlInclude(typeof(HostCpuPackage[])), XmlInclude(typeof(PhysicalNic[])), XmlInclude(typeof(HostVirtualNic[]))]
     [XmlInclude(typeof(HostIpRouteConfig)), XmlInclude(typeof(DatastoreSummary)), XmlInclude(typeof(VirtualDevice[]))]
-    [XmlInclude(typeof(VirtualEthernetCard)), XmlInclude(typeof(GuestNicInfo[]))]
+    [XmlInclude(typeof(GuestNicInfo[]))]
     public class DynamicProperty
     {
         public string name;
