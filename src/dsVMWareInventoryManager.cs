@@ -59,10 +59,10 @@ namespace DSVMWareInventory
 
         #region Public methods
 
-        // this was required!
-        public static bool TrustAllCertificateCallback(Object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
+        // accepts a certificate only where its chain and host name check out
+        public static bool ValidateCertificateCallback(Object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
         {
-            return true;
+            return errors == SslPolicyErrors.None;
         }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace DSVMWareInventory
                 // get the service references
                 SetStatus("Connecting ...");
 
-                // this was required and fixed the problem!
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(TrustAllCertificateCallback);
+                // check the server's certificate
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(ValidateCertificateCallback);
 
                  Vim25Api.ManagedObjectReference serviceInstanceMor = new Vim25Api.ManagedObjectReference();
                 serviceInstanceMor.type = "ServiceInstance";
@@ -267,8 +267,8 @@ namespace DSVMWareInventory
             Vim25Api.DynamicProperty dp;
             Vim25Api.AboutInfo aboutInfo = null;
             Vim25Api.PhysicalNic[] hostNetworkConfigPhysicalNicArr = null;
-            Vim25Api.HostVirtualNic[] hostNetworkConfigVirtualNicArr = null;
-            Vim25Api.HostVirtualNic[] hostNetworkConfigConsoleVirtualNicArr = null;
+            Vim25Api.HostVirtualNic[] hostNetworkConfigVirtualNicArr = new Vim25Api.HostVirtualNic[0];
+            Vim25Api.HostVirtualNic[] hostNetworkConfigConsoleVirtualNicArr = new Vim25Api.HostVirtualNic[0];
             Vim25Api.HostCpuPackage[] hostCpuPackageArr = null;
             Vim25Api.HostSystemInfo systemInfo = null;
             Vim25Api.VirtualDevice[] vmVirtualDeviceArr = null;
@@ -361,7 +361,7 @@ namespace DSVMWareInventory
                 childNode2.InnerText = hostCpuPackageArr[pCount].description;
                 childNode2 = childNode.AppendChild(xmlDoc.CreateElement("Speed"));
                 double dCore = Convert.ToDouble(hostCpuPackageArr[pCount].hz);
-                dCore = dCore / 1024 / 1024;
+                dCore = dCore / 1000 / 1000;
                 childNode2.InnerText = System.Convert.ToString(Math.Round(dCore, 0));
                 childNode2 = childNode.AppendChild(xmlDoc.CreateElement("Vendor"));
                 childNode2.InnerText = hostCpuPackageArr[pCount].vendor;
@@ -404,7 +404,7 @@ namespace DSVMWareInventory
 
             //Create Drives Element
             childNode1 = parentNode.AppendChild(xmlDoc.CreateElement("Drives"));
-            for (int idsData = 0; idsData < dsContents.Length; idsData++)
+            for (int idsData = 0; dsContents != null && idsData < dsContents.Length; idsData++)
             {
                 oc = dsContents[idsData];
                 for (int pSetFieldsCount = 0; pSetFieldsCount < oc.propSet.Length; pSetFieldsCount++)
@@ -495,9 +495,13 @@ namespace DSVMWareInventory
 
             //Create VirtualMachines Element
             parentNode = rootNode.AppendChild(xmlDoc.CreateElement("VirtualMachines"));
-            for (int idsData = 0; idsData < vmContents.Length; idsData++)
+            for (int idsData = 0; vmContents != null && idsData < vmContents.Length; idsData++)
             {
                 oc = vmContents[idsData];
+                vmName = "";
+                vmUUID = "";
+                vmPowerState = "";
+                vmVirtualDeviceArr = new Vim25Api.VirtualDevice[0];
                 for (int pSetFieldsCount = 0; pSetFieldsCount < oc.propSet.Length; pSetFieldsCount++)
                 {
                     dp = oc.propSet[pSetFieldsCount];
@@ -602,6 +606,7 @@ namespace DSVMWareInventory
                 // open the file
                 TextReader tr = new StreamReader(strFileName);
                 string sContent = EncodeData(tr.ReadToEnd());
+                tr.Close();
 
                 // send the file
                 ws.UploadData(DS_XML_TYPE_INVENTORY, strFileName, sContent);

@@ -69,9 +69,24 @@ namespace DSVMWareInventory.Tests
             Assert.Equal(new[] { "esx01.example.com" }, Values(docs, "/*/__INTERNAL__/ComputerName"));
             Assert.Equal(new[] { "dsVMWareInventory.exe" }, Values(docs, "/*/__INTERNAL__/Modules/Module0/Name"));
             Assert.Equal(new[] { "Intel(R) Xeon(R) CPU E5-2620 0 @ 2.00GHz" }, Values(docs, "/*/System/Processors/Processor1/Name"));
+            Assert.Equal(new[] { "2000" }, Values(docs, "/*/System/Processors/Processor1/Speed"));
             Assert.Equal(new[] { "Fixed" }, Values(docs, "/*/System/Drives/Drive0/DriveType"));
             Assert.Equal(new[] { "2" }, Values(docs, "/*/VirtualMachines/VirtualMachine0/PowerState"));
             Assert.Equal(new[] { "00:50:56:a6:01:01" }, Values(docs, "/*/VirtualMachines/VirtualMachine0/Adapters/Adapter0/MACAddress"));
+        }
+
+        [Fact]
+        public void SendInventoryData_SavesHostWithoutConsoleNicsDatastoresOrVirtualMachines()
+        {
+            dsVMWareInventoryManager manager = CreateManager("vmware");
+            ObjectContent host = VimServer.Inventory.Load(Path.Combine(mBase, "inventory.xml")).objects.Find(o => o.obj.Value == "host-2");
+            host.propSet = Array.FindAll(host.propSet, p => !p.name.StartsWith("config.network.console"));
+
+            manager.SendInventoryData(host, null, null, mSettings.Servers[0]);
+
+            List<XmlDocument> docs = LoadAll(Path.Combine(mSettings.Directory, "Data"));
+            Assert.Equal(new[] { "vmnic0", "vmk0" }, Values(docs, "/*/Network/Adapters/*/Name"));
+            Assert.Empty(Values(docs, "/*/VirtualMachines/*"));
         }
 
         [Fact]
@@ -94,10 +109,14 @@ namespace DSVMWareInventory.Tests
             Assert.Equal(new[] { "0", "1", "2", "2" }, Values(docs, "/*/VirtualMachines/*/PowerState").OrderBy(state => state));
         }
 
-        [Fact]
-        public void InventoryAllServers_WrongPasswordReportsOneErrorAndWritesNothing()
+        [Theory]
+        [InlineData("localhost", "wrong")]
+        [InlineData("127.0.0.1", "vmware")] // the stand-in's certificate is made out to localhost
+        public void InventoryAllServers_WrongPasswordOrCertificateReportsOneErrorAndWritesNothing(string host, string password)
         {
-            CreateManager("wrong").InventoryAllServers();
+            dsVMWareInventoryManager manager = CreateManager(password);
+            mSettings.Servers[0].server = host + ":" + VIM_PORT;
+            manager.InventoryAllServers();
 
             Assert.Single(mErrors);
             Assert.Empty(Directory.GetFiles(Path.Combine(mSettings.Directory, "Data")));

@@ -58,14 +58,14 @@ namespace VimServer
         }
 
         /// <summary>
-        /// starts listening on https://localhost:port/sdk/vimService and, with an upload port, on http://localhost:uploadPort/
+        /// starts listening on https://*:port/sdk/vimService, for any host name, and, with an upload port, on http://localhost:uploadPort/
         /// </summary>
         public VimServer(int port, string inventoryFile, int uploadPort, string uploadFolder)
         {
             mInventory = Inventory.Load(inventoryFile);
             mUploadFolder = uploadFolder;
             MakeCertificate(port);
-            mListener.Prefixes.Add("https://localhost:" + port + "/sdk/vimService/");
+            mListener.Prefixes.Add("https://*:" + port + "/sdk/vimService/");
             if (uploadPort != 0)
             {
                 Directory.CreateDirectory(uploadFolder);
@@ -80,27 +80,36 @@ namespace VimServer
         #region Private methods
 
         /// <summary>
-        /// makes the self-signed certificate that Mono's HttpListener takes for the port, where it is missing
+        /// makes the self-signed certificate that Mono's HttpListener takes for the port, where it is missing, and
+        /// puts it in the user's Mono trust store, as one trusts a host's own certificate
         /// </summary>
         private static void MakeCertificate(int port)
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
-            string name = Path.Combine(dir, port.ToString());
+            string mono = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono");
+            string name = Path.Combine(mono, "httplistener", port.ToString());
             if (File.Exists(name + ".cer") && File.Exists(name + ".pvk"))
             {
                 return;
             }
-            Directory.CreateDirectory(dir);
-            RunOpenSsl("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -keyout \"" + name + ".key\" -outform DER -out \"" + name + ".cer\"");
-            RunOpenSsl("rsa -in \"" + name + ".key\" -outform PVK -pvk-none -out \"" + name + ".pvk\"");
+            Directory.CreateDirectory(Path.Combine(mono, "httplistener"));
+            Directory.CreateDirectory(Path.Combine(mono, "new-certs", "Trust"));
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost/OU=" + port + " -keyout \"" + name + ".key\" -outform DER -out \"" + name + ".cer\"");
+            Run("openssl", "rsa -in \"" + name + ".key\" -outform PVK -pvk-none -out \"" + name + ".pvk\"");
+            string hash = Run("openssl", "x509 -inform DER -in \"" + name + ".cer\" -noout -subject_hash").Trim();
+            Run("openssl", "x509 -inform DER -in \"" + name + ".cer\" -out \"" + Path.Combine(mono, "new-certs", "Trust", hash + ".0") + "\"");
         }
 
-        private static void RunOpenSsl(string arguments)
+        /// <summary>
+        /// runs a program to its end and returns what it printed
+        /// </summary>
+        private static string Run(string program, string arguments)
         {
-            using (Process process = Process.Start(new ProcessStartInfo("openssl", arguments) { UseShellExecute = false, RedirectStandardError = true }))
+            using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
+                string output = process.StandardOutput.ReadToEnd();
                 process.StandardError.ReadToEnd();
                 process.WaitForExit();
+                return output;
             }
         }
 
